@@ -125,8 +125,9 @@ namespace CommsLib
                 if (value != null)
                 {
                     // clear out existing data
-                    if (_TXbinaryCommand.Count > Convert.ToInt32(CommandIndex.DataStart))
-                        _TXbinaryCommand = _TXbinaryCommand.Take(Convert.ToInt32(CommandIndex.DataStart) + 1).ToList();
+                    var dataStart = LegacyCommand ? Convert.ToInt32(LegacyCommandIndex.DataStart) : Convert.ToInt32(CommandIndex.DataStart);
+                    if (_TXbinaryCommand.Count > dataStart)
+                        _TXbinaryCommand = _TXbinaryCommand.Take(dataStart).ToList();
 
 
 
