@@ -273,7 +273,7 @@ namespace CommsLib
 
         public bool Send()
         {
-            return false;
+            return Send(new List<IMessage> { this });
         }
 
         #endregion
@@ -339,8 +339,10 @@ namespace CommsLib
         }
 
         public bool Send(List<IMessage> msgs) {
-            bool ret = false;
+            _commsIfc.SetupConnection(Comms.ConnectionType.Serial);
             _commsIfc.DXMTransmitRecSync(msgs, 2);
+            _commsIfc.DisposeConnection();
+            bool ret = msgs.All(msg => msg.TXStatus == Comms.Errors.Success && msg.RXStatus == Comms.Errors.Success);
             return ret;
         }
 

@@ -146,6 +146,21 @@ namespace CommsLib.Tests
         }
 
         [Fact]
+        public void ExtendedBannerBusSend_OpensTheConfiguredPort_AndTellsWhetherItWasAnswered()
+        {
+            ExtendedBannerBus packet = Ping(false, 7, 8);
+            packet.ConfigureComms(10, Port, 1, 19200, 300, Parity.None, CancellationToken.None);
+            using (Device.Serial(DeviceEnd, "bannerbus"))
+            {
+                Assert.True(packet.Send());
+                Assert.Equal(5, packet.RXAddress);
+                Assert.Equal((byte)ExtendedBannerBus.Commands.Ping, packet.RXCommand);
+                Assert.Equal(new List<byte> { 7, 8 }, packet.RXData);
+            }
+            Assert.False(packet.Send(new List<IMessage> { packet }));
+        }
+
+        [Fact]
         public void CommsBuffer_LogsOpenSendReceiveAndClose()
         {
             using (Device.Serial(DeviceEnd, "bannerbus"))
