@@ -238,11 +238,7 @@ namespace CommsLib.Stubs
             ushort check = BannerChecksum(frame.Take(frame.Length - 2));
             if (frame.Length != header + length + 2 || check != (frame[frame.Length - 2] | frame[frame.Length - 1] << 8))
                 return null;
-            var reply = frame.Take(frame.Length - 2).ToList();
-            check = BannerChecksum(reply);
-            reply.Add((byte)check);
-            reply.Add((byte)(check >> 8));
-            return reply.ToArray();
+            return frame; // the same packet, so its length and checksum are the reply's own
         }
 
         private static ushort BannerChecksum(IEnumerable<byte> bytes)
@@ -258,7 +254,7 @@ namespace CommsLib.Stubs
         {
             if (frame.Length != 5 || SeldenorCheck(frame.Take(4)) != frame[4])
                 return null;
-            return frame.Take(4).Append(SeldenorCheck(frame.Take(4))).ToArray();
+            return frame; // the same four bytes, so the check just computed is the reply's own
         }
 
         private static byte SeldenorCheck(IEnumerable<byte> bytes)
