@@ -527,7 +527,7 @@ namespace CommsLib
             }
         }
         public void DisposeTcpConn() {
-            if (_tcpClient != null && _tcpClient.Connected)
+            if (_tcpClient != null)
             {
                 _tcpClient.Close();
                 _tcpClient = null;
@@ -560,6 +560,7 @@ namespace CommsLib
                         if (TheMessage.ExpectsResponse == false)
                         {
                             TheMessage.RXStatus = Errors.None;
+                            actionTaken = ConnectionAction.Proceed;
                             break;
                         }
                         if (IgnoreCancellation == false)
@@ -637,6 +638,8 @@ namespace CommsLib
                                 TheMessage.RXStatus = Errors.None;
                                 TheMessage.TXStatus = Errors.None;
                                 AddToCommsBuffer("Timeout");
+                                actionTaken = ConnectionAction.Proceed;
+                                break;
                             }
                         }
                     }
@@ -788,9 +791,10 @@ namespace CommsLib
         {
 
             theMessage.RXStatus = Errors.None;
+            theMessage.RXMessageBin = new List<byte>();
 
             //Serial port may have timed out
-            if (_thePort.IsOpen && !StopTraffic.IsCancellationRequested)
+            if (_thePort.IsOpen && (IgnoreCancellation || !StopTraffic.IsCancellationRequested))
             {
                 //Set up timer for receive
                 int bytesRead = 0;
@@ -802,7 +806,7 @@ namespace CommsLib
                 Stopwatch rxTimeoutClock = new Stopwatch();
 
                 rxTimeoutClock = Stopwatch.StartNew();
-                while ((rxTimeoutClock.ElapsedMilliseconds < _timeOut) && !StopTraffic.IsCancellationRequested)
+                while ((rxTimeoutClock.ElapsedMilliseconds < _timeOut) && (IgnoreCancellation || !StopTraffic.IsCancellationRequested))
                 {
                     //Try to read the serial port
                     //Going to keep reading until we get the full amount
@@ -882,7 +886,7 @@ namespace CommsLib
 
             theMessage.RXStatus = Errors.None;
             //Serial port may have timed out
-            if (_thePort.IsOpen && !StopTraffic.IsCancellationRequested)
+            if (_thePort.IsOpen && (IgnoreCancellation || !StopTraffic.IsCancellationRequested))
             {
                 //Comms are for unknown number of bytes timeout with delay
                 int sleepTime = delayTime;
@@ -894,7 +898,7 @@ namespace CommsLib
 
                 Stopwatch rxTimeoutClock = new Stopwatch();
                 rxTimeoutClock = Stopwatch.StartNew();
-                while ((rxTimeoutClock.ElapsedMilliseconds < Timeout) && !StopTraffic.IsCancellationRequested && !gotMsg)
+                while ((rxTimeoutClock.ElapsedMilliseconds < Timeout) && (IgnoreCancellation || !StopTraffic.IsCancellationRequested) && !gotMsg)
                 {
                     //Try to read the port
                     //Going to keep reading until the number of bytes

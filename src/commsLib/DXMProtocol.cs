@@ -38,7 +38,7 @@ namespace CommsLib
         //Constructor
         public DXMProtocol(Comms curComms = null)
         {
-            _commsIfc = curComms ?? new Comms();
+            _commsIfc = curComms ?? _commsIfc ?? new Comms();
             ExpectsResponse = true;
             if (_commsIfc.Connection == Comms.ConnectionType.Serial)
                 Transport = "Serial";

@@ -57,7 +57,7 @@ namespace CommsLib
         //Constructor
         public ModbusProto(Comms curComms = null)
         {
-            _commsIfc = curComms ?? new Comms();
+            _commsIfc = curComms ?? _commsIfc ?? new Comms();
             ExpectsResponse = true;
             if (_commsIfc.Connection == Comms.ConnectionType.TCP)
                 Transport = "Ethernet";

@@ -52,7 +52,7 @@ namespace CommsLib
         //Constructor
         public SeldenorBusProto(Comms curComms = null)
         {
-            _commsIfc = curComms ?? new Comms();
+            _commsIfc = curComms ?? _commsIfc ?? new Comms();
             ExpectsResponse = true;
             if (_commsIfc.Connection == Comms.ConnectionType.TCP)
                 Transport = "Ethernet";

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using CommsLib;
 using CommsLib.Stubs;
@@ -47,7 +49,8 @@ namespace CommsLib.Tests
                 var comms = new Comms();
                 comms.ConfigureCommsWEth(Comms.TimeoutPolicy.None, 10, "", Comms.ConnectionType.TCP, 1, 19200, 500, Parity.None, CancellationToken.None, "127.0.0.1", device.Port);
                 var version = new DXMProtocol(comms) { TXCommand = (int)DXMProtocol.Commands.GetFWVers };
-                var unknown = new DXMProtocol(comms) { TXCommand = 42, TXMessage = "x" };
+                // built without a Comms, it goes through the one the protocol was given
+                var unknown = new DXMProtocol() { TXCommand = 42, TXMessage = "x" };
 
                 Assert.True(version.Send(new List<IMessage> { version, unknown }));
                 Assert.Equal("CMD0042x\r", unknown.TXMessage);
@@ -84,7 +87,7 @@ namespace CommsLib.Tests
             {
                 Comms comms = SerialComms();
                 ModbusProto write = Modbus(comms, ModbusProto.Commands.WriteHoldingRegs, 0x00, 0x10, 0x00, 0x02, 0x04, 0x12, 0x34, 0x56, 0x78);
-                ModbusProto read = Modbus(comms, ModbusProto.Commands.ReadHoldingRegs, 0x00, 0x10, 0x00, 0x02);
+                ModbusProto read = Modbus(null, ModbusProto.Commands.ReadHoldingRegs, 0x00, 0x10, 0x00, 0x02);
 
                 Assert.True(write.Send(new List<IMessage> { write, read }));
                 Assert.StartsWith("011000100002", write.RXMessage);
@@ -120,9 +123,11 @@ namespace CommsLib.Tests
             using (Device.Serial(DeviceEnd, "seldenor"))
             {
                 var frame = new SeldenorBusProto(SerialComms()) { CommandCode = 0x21, DataCode = 0x02, Data1 = 0x00, Data0 = 0x7F };
+                var second = new SeldenorBusProto() { CommandCode = 0x21, DataCode = 0x03, Data1 = 0x01, Data0 = 0x00 };
 
-                Assert.True(frame.Send(new List<IMessage> { frame }));
+                Assert.True(frame.Send(new List<IMessage> { frame, second }));
                 Assert.Equal(frame.TXMessageBin, frame.RXMessageBin);
+                Assert.Equal(second.TXMessageBin, second.RXMessageBin);
             }
         }
 
@@ -192,6 +197,9 @@ namespace CommsLib.Tests
                 comms.SyncTXRX(new List<IMessage> { second });
                 Assert.Equal(Comms.Errors.Success, first.RXStatus);
                 Assert.Equal(Comms.Errors.Success, second.RXStatus);
+                first.TXData = new List<byte> { 3 };
+                comms.SyncTXRX(new List<IMessage> { first });
+                Assert.Equal(new List<byte> { 3 }, first.RXData);
                 Assert.Equal(1, Count(comms, "Opened"));
                 Assert.Equal(0, Count(comms, "Closing"));
 
@@ -202,17 +210,52 @@ namespace CommsLib.Tests
         }
 
         [Fact]
-        public void SyncTXRX_WithNoAnswer_TimesOutOnEveryRetry()
+        public void SyncTXRX_WithNoAnswer_MovesOnUnderPolicyNone_AndBacksOffUnderLinearBackOff()
         {
             Comms comms = SerialComms(retries: 3, timeout: 100);
             ExtendedBannerBus packet = Ping(false, 1);
-            comms.SyncTXRX(new List<IMessage> { packet });
-            Assert.Equal(3, Count(comms, "Timeout"));
+            comms.SyncTXRX(new List<IMessage> { packet, Ping(false, 2) });
+            Assert.Equal(2, Count(comms, "Timeout"));
+            Assert.Equal(2, Count(comms, "Entering SerialTX"));
             Assert.NotEqual(Comms.Errors.Success, packet.RXStatus);
 
             comms = SerialComms(retries: 1, timeout: 100, policy: Comms.TimeoutPolicy.LinearBackOff);
             comms.SyncTXRX(new List<IMessage> { Ping(false, 1) });
             Assert.Contains("Timeout, sleeping 1.5s", comms.CommsBuffer);
+        }
+
+        [Fact]
+        public void SyncTXRX_SendsTheNextMessage_AfterOneThatExpectsNoResponse()
+        {
+            Comms comms = SerialComms();
+            ExtendedBannerBus first = Ping(false, 1), second = Ping(false, 2);
+            first.ExpectsResponse = second.ExpectsResponse = false;
+            comms.SyncTXRX(new List<IMessage> { first, second });
+            Assert.Equal(Comms.Errors.Success, second.TXStatus);
+            Assert.Equal(0, Count(comms, "Timeout"));
+        }
+
+        [Fact]
+        public void DisposeTcpConn_AfterTheDeviceDroppedTheConnection_LetsTheNextSendConnectAgain()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var comms = new Comms();
+            comms.ConfigureCommsWEth(Comms.TimeoutPolicy.None, 10, "", Comms.ConnectionType.TCP, 1, 19200, 500, Parity.None, CancellationToken.None, "127.0.0.1", port);
+            comms.SetupConnection(Comms.ConnectionType.TCP);
+            listener.AcceptTcpClient().Close();
+            listener.Stop();
+            var lost = new DXMProtocol(comms) { TXMessage = "CMD0103\r" };
+            comms.DXMTransmitRecSync(new List<IMessage> { lost, lost }, 2);
+            comms.DisposeConnection();
+
+            using (Device.Tcp(port))
+            {
+                var version = new DXMProtocol(comms) { TXCommand = (int)DXMProtocol.Commands.GetFWVers };
+                Assert.True(version.Send(new List<IMessage> { version }));
+                Assert.Equal(Device.FirmwareVersion + "\r", version.RXMessage);
+            }
         }
 
         [Fact]
@@ -257,6 +300,9 @@ namespace CommsLib.Tests
                 comms.SyncTXRX_DXM(new List<IMessage> { packet });
                 comms.DisposeConnection();
                 Assert.Equal(Comms.Errors.Success, packet.TXStatus);
+                Assert.Equal(Comms.Errors.Success, packet.RXStatus);
+                comms.SyncTXRX(new List<IMessage> { packet });
+                Assert.Equal(Comms.Errors.Success, packet.RXStatus);
             }
         }
     }
