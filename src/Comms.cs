@@ -252,7 +252,7 @@ namespace CommsLib
                             {
                                 if (_thePort != null && _thePort.IsOpen)
                                 {
-                                    AddToCommsBuffer(string.Format("Closing " + _commPort));
+                                    AddToCommsBuffer("Closing " + _commPort);
                                     _thePort.Close();
                                     _thePort.Dispose();
                                     Thread.Sleep(150);
@@ -350,9 +350,6 @@ namespace CommsLib
 
         public void DXMTransmitRecSync(IEnumerable<IMessage> messageList, int delayTime )
         {
-            Stopwatch DXMDelay = new Stopwatch();
-            DXMDelay.Start();
-
             if (_isConnected == ConnectionType.Serial && SerialPort.GetPortNames().Contains(_commPort))
             {
 
@@ -363,7 +360,6 @@ namespace CommsLib
                     {
                         if (IgnoreCancellation == false)
                         {
-                            _ = StopTraffic;
                             if (StopTraffic.IsCancellationRequested)
                                 break;
                         }
@@ -373,9 +369,6 @@ namespace CommsLib
                         {
                             SerialDXM_RX(TheMessage, delayTime);
                         }
-                        DXMDelay?.Stop();
-                        DXMDelay = null;
-
                     }
                 }
                 else
@@ -390,7 +383,6 @@ namespace CommsLib
                     {
                         if (IgnoreCancellation == false)
                         {
-                            _ = StopTraffic;
                             if (StopTraffic.IsCancellationRequested)
                                 break;
                         }
@@ -436,7 +428,7 @@ namespace CommsLib
                         if (_thePort.IsOpen == true)
                         {
                             TXRX(messageList);
-                            AddToCommsBuffer(string.Format("Closing " + _commPort));
+                            AddToCommsBuffer("Closing " + _commPort);
 
                         }
                         else
@@ -491,8 +483,8 @@ namespace CommsLib
                 _tcpClient.SendTimeout = SERIAL_TIMEOUT;
 
                 _tcpStream = _tcpClient.GetStream();
-                _tcpStream.ReadTimeout = Comms.SERIAL_TIMEOUT;
-                _tcpStream.WriteTimeout = Comms.SERIAL_TIMEOUT;
+                _tcpStream.ReadTimeout = SERIAL_TIMEOUT;
+                _tcpStream.WriteTimeout = SERIAL_TIMEOUT;
                 AddToCommsBuffer(string.Format("Connected to {0} on port {1}", IPAddress, IPPort));
 
             }
@@ -510,7 +502,7 @@ namespace CommsLib
                 _thePort.WriteTimeout = Timeout;
 
                 _thePort.Open();
-                AddToCommsBuffer(string.Format("Opened " + CommPort));
+                AddToCommsBuffer("Opened " + CommPort);
 
             }
             catch (Exception ex)
@@ -523,7 +515,7 @@ namespace CommsLib
             {
                 _thePort.Close();
                 _thePort.Dispose();
-                AddToCommsBuffer(string.Format("Closed " + CommPort ));
+                AddToCommsBuffer("Closed " + CommPort);
             }
         }
         public void DisposeTcpConn() {
@@ -531,7 +523,7 @@ namespace CommsLib
             {
                 _tcpClient.Close();
                 _tcpClient = null;
-                AddToCommsBuffer(string.Format("Closed IP: " + IPAddress + ":" + IPPort.ToString()));
+                AddToCommsBuffer("Closed IP: " + IPAddress + ":" + IPPort);
             }
         }
         private void TXRX(IEnumerable<IMessage> messageList)
@@ -547,7 +539,6 @@ namespace CommsLib
                 {
                     if (IgnoreCancellation == false)
                     {
-                        _ = StopTraffic;
                         if (StopTraffic.IsCancellationRequested)
                             break;
                     }
@@ -565,7 +556,6 @@ namespace CommsLib
                         }
                         if (IgnoreCancellation == false)
                         {
-                            _ = StopTraffic;
                             if (StopTraffic.IsCancellationRequested)
                                 break;
                         }
@@ -586,13 +576,11 @@ namespace CommsLib
                         {
                             if (IgnoreCancellation == false)
                             {
-                                _ = StopTraffic;
                                 if (StopTraffic.IsCancellationRequested)
                                     break;
                             }
                             int SleepTime = SERIAL_TIMEOUT;
                             AddToCommsBuffer(string.Format("QFULL - sleep for {0}s", SleepTime / 1000.0));
-                            _ = StopTraffic;
                             if (!StopTraffic.IsCancellationRequested && !IgnoreCancellation)
                                 StopTraffic.WaitHandle.WaitOne(SleepTime);
                             else
@@ -619,12 +607,10 @@ namespace CommsLib
                                 }
                                 if (IgnoreCancellation == false)
                                 {
-                                    _ = StopTraffic;
                                     if (StopTraffic.IsCancellationRequested)
                                         break;
                                 }
                                 AddToCommsBuffer(string.Format("Timeout, sleeping {0}s", SleepTime / 1000.0));
-                                _ = StopTraffic;
                                 if (!StopTraffic.IsCancellationRequested && !IgnoreCancellation)
                                     StopTraffic.WaitHandle.WaitOne(SleepTime);
                                 else
@@ -651,13 +637,11 @@ namespace CommsLib
                         currentRetry++;
                         if (IgnoreCancellation == false)
                         {
-                            _ = StopTraffic;
                             if (StopTraffic.IsCancellationRequested)
                                 break;
                         }
                         int SleepTime = (2 + currentRetry) * LineSilence;
                         AddToCommsBuffer(string.Format("TX Fail sleeping: {0}s", SleepTime / 1000.0));
-                        _ = StopTraffic;
                         if (!StopTraffic.IsCancellationRequested && !IgnoreCancellation)
                             StopTraffic.WaitHandle.WaitOne(SleepTime);
                         else
@@ -671,7 +655,6 @@ namespace CommsLib
                     }
                     if (IgnoreCancellation == false)
                     {
-                        _ = StopTraffic;
                         if (StopTraffic.IsCancellationRequested)
                             break;
                     }
@@ -700,7 +683,6 @@ namespace CommsLib
                     break;
                 if (IgnoreCancellation == false)
                 {
-                    _ = StopTraffic;
                     if (StopTraffic.IsCancellationRequested)
                         break;
                 }
@@ -716,7 +698,6 @@ namespace CommsLib
                 int waitTIme = LineSilence - (int)_RXProcesingTimer.ElapsedMilliseconds;
                 if (waitTIme < 25)
                     waitTIme = 25;
-                _ = StopTraffic;
                 if (!StopTraffic.IsCancellationRequested && !IgnoreCancellation)
                     StopTraffic.WaitHandle.WaitOne(waitTIme);
                 else
@@ -742,9 +723,7 @@ namespace CommsLib
                     {
                         case PacketFormat.ASCII:
                             string debugMsg1 = theMessage.TXMessage.TrimEnd('\r');
-                            string CommsLine = string.Format("Entering SerialTX. Sending: {0}", debugMsg1);
-
-                            AddToCommsBuffer(CommsLine);
+                            AddToCommsBuffer(string.Format("Entering SerialTX. Sending: {0}", debugMsg1));
                             
                             _thePort.Write(theMessage.TXMessage);
                             break;
@@ -756,9 +735,7 @@ namespace CommsLib
                                 builder.AppendFormat("{0:x2}", b);
                             }
                             string debugMsg2 = builder.ToString();
-                            string CommsLine2 = string.Format("Entering SerialTX. Sending: {0}", debugMsg2);
-
-                            AddToCommsBuffer(CommsLine2);
+                            AddToCommsBuffer(string.Format("Entering SerialTX. Sending: {0}", debugMsg2));
                             
                             _thePort.Write(theMessage.TXMessageBin.ToArray(), 0, theMessage.TXMessageBin.Count);
                             break;
@@ -803,9 +780,7 @@ namespace CommsLib
                 bool gotMsg = false;
 
                 
-                Stopwatch rxTimeoutClock = new Stopwatch();
-
-                rxTimeoutClock = Stopwatch.StartNew();
+                Stopwatch rxTimeoutClock = Stopwatch.StartNew();
                 while ((rxTimeoutClock.ElapsedMilliseconds < _timeOut) && (IgnoreCancellation || !StopTraffic.IsCancellationRequested))
                 {
                     //Try to read the serial port
@@ -820,8 +795,7 @@ namespace CommsLib
                             int NumOfBytesRead = _thePort.Read(buf, 0, bytesRead); //Note read is not guaranteed to read all of the messages it tells you it has.
                             if (NumOfBytesRead != bytesRead)
                             {
-                                Exception ex = new Exception("Port read failed to read all bytes.");
-                                throw ex;
+                                throw new Exception("Port read failed to read all bytes.");
                             }
                             bytesRead = NumOfBytesRead;
 
@@ -864,7 +838,6 @@ namespace CommsLib
             {
                 if (IgnoreCancellation == false)
                 {
-                    _ = StopTraffic;
                     if (StopTraffic.IsCancellationRequested)
                     {
                         AddToCommsBuffer("Operation cancelled");
@@ -889,15 +862,13 @@ namespace CommsLib
             if (_thePort.IsOpen && (IgnoreCancellation || !StopTraffic.IsCancellationRequested))
             {
                 //Comms are for unknown number of bytes timeout with delay
-                int sleepTime = delayTime;
                 bool gotMsg = false;
                 bool matchingIIA = false;
                 int[] IIA = new int[3] { 0, 0, 0 };
                 int iIndex = 0;
                 //Set up timer for receive
 
-                Stopwatch rxTimeoutClock = new Stopwatch();
-                rxTimeoutClock = Stopwatch.StartNew();
+                Stopwatch rxTimeoutClock = Stopwatch.StartNew();
                 while ((rxTimeoutClock.ElapsedMilliseconds < Timeout) && (IgnoreCancellation || !StopTraffic.IsCancellationRequested) && !gotMsg)
                 {
                     //Try to read the port
@@ -920,9 +891,8 @@ namespace CommsLib
                             int bytes = _thePort.Read(buf, 0, IIA[0]);
                             if (bytes != IIA[0])
                             {
-                                Exception ex = new Exception("Port read failed to read all bytes.");
                                 theMessage.RXStatus = Errors.BadData;
-                                throw ex;
+                                throw new Exception("Port read failed to read all bytes.");
                             }
                             gotMsg = true;
                             theMessage.RXStatus = Errors.Success;
@@ -940,7 +910,7 @@ namespace CommsLib
                     {
                         break;
                     }
-                    Thread.Sleep(sleepTime);
+                    Thread.Sleep(delayTime);
                 }
 
                 if (!gotMsg)
@@ -953,7 +923,6 @@ namespace CommsLib
             {
                 if (IgnoreCancellation == false)
                 {
-                    _ = StopTraffic;
                     if (StopTraffic.IsCancellationRequested)
                     {
                         AddToCommsBuffer("Operation cancelled");
@@ -979,13 +948,13 @@ namespace CommsLib
 
                 try
                 {
-                    Byte[] data = System.Text.Encoding.ASCII.GetBytes(theMessage.TXMessage);
+                    Byte[] data = Encoding.ASCII.GetBytes(theMessage.TXMessage);
                     _tcpStream.Write(data, 0, data.Length);
                     StringBuilder SendString = new StringBuilder();
                     SendString.Append(string.Format("{0}:{1}:{2} Sent: ", DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond));
                     for (int i = 0; i < data.Length; i++)
                     {
-                        SendString.Append((char)(data[i] == 13 ? 114 : data[i]));
+                        SendString.Append(data[i] == '\r' ? 'r' : (char)data[i]);
                     }
                     SendString.Append(":");
                     AddToCommsBuffer(SendString.ToString());
@@ -1031,7 +1000,7 @@ namespace CommsLib
             {
                 bytesRead = _tcpStream.Read(data, 0, _tcpClient.ReceiveBufferSize);
             }
-            catch (System.Net.Sockets.SocketException ex)
+            catch (SocketException ex)
             {
                 if (ex.InnerException.ToString().Contains("timeout"))
                 {
@@ -1042,7 +1011,7 @@ namespace CommsLib
             catch (IOException)
             {
                 string timeoutString = "TIME";
-                data = System.Text.Encoding.ASCII.GetBytes(timeoutString);
+                data = Encoding.ASCII.GetBytes(timeoutString);
                 bytesRead = timeoutString.Length;
                 theMessage.RXStatus = Errors.None;
             }

@@ -342,8 +342,7 @@ namespace CommsLib
             _commsIfc.SetupConnection(Comms.ConnectionType.Serial);
             _commsIfc.DXMTransmitRecSync(msgs, 2);
             _commsIfc.DisposeConnection();
-            bool ret = msgs.All(msg => msg.TXStatus == Comms.Errors.Success && msg.RXStatus == Comms.Errors.Success);
-            return ret;
+            return msgs.All(msg => msg.TXStatus == Comms.Errors.Success && msg.RXStatus == Comms.Errors.Success);
         }
 
 

@@ -119,20 +119,14 @@ namespace CommsLib
 
         public void Start()
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
             if (Transport.Contains("Ethernet"))
                 _commsIfc.SetupConnection(Comms.ConnectionType.TCP);
             else if (Transport.Contains("Serial"))
                 _commsIfc.SetupConnection(Comms.ConnectionType.Serial);
-            sw.Stop();
         }
 
         public bool Send_NoOpenDispose(List<IMessage> msgs)
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-
             List<IMessage> threadMsg = new List<IMessage>();
             bool passed = true;
 
@@ -147,25 +141,17 @@ namespace CommsLib
                 if (msg.RXStatus != Comms.Errors.Success || msg.TXStatus != Comms.Errors.Success)
                     passed = false;
             }
-
-            sw.Stop();
-            sw = null;
 
             return passed;
         }
 
         public void Stop()
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
             _commsIfc.DisposeConnection();
-            sw.Stop();
         }
 
         public bool Send(List<IMessage> msgs)
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
             List<IMessage> threadMsg = new List<IMessage>();
             bool passed = true;
 
@@ -187,8 +173,6 @@ namespace CommsLib
             }
 
             _commsIfc.DisposeConnection();
-            sw.Stop();
-            sw = null;
 
             return passed;
 
