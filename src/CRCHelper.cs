@@ -4,22 +4,22 @@ namespace CommsLib
     {
         public static int Calc_CRC(byte[] buf)
         {
-            ushort crc_LsbHasTable = 0xFFFF;
+            ushort crc = 0xFFFF;
             for (int i = 0; i < buf.Length; i++)
             {
-                crc_LsbHasTable ^= buf[i];
+                crc ^= buf[i];
                 for (int j = 8; j != 0; j--)
                 {
-                    if ((crc_LsbHasTable & 0x0001) != 0)
+                    if ((crc & 0x0001) != 0)
                     {
-                        crc_LsbHasTable >>= 1;
-                        crc_LsbHasTable ^= 0xA001;
+                        crc >>= 1;
+                        crc ^= 0xA001;
                     }
                     else
-                        crc_LsbHasTable >>= 1;
+                        crc >>= 1;
                 }
             }
-            return crc_LsbHasTable;
+            return crc;
 
         }
 

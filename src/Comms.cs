@@ -90,7 +90,7 @@ namespace CommsLib
         private int _baudRate;
         private int _timeOut;
         private Parity _parity;
-        private ConnectionType _isConnected;
+        private ConnectionType _connectionType;
         private int _retries;
         private SerialPort _thePort;
         private TcpClient _tcpClient;
@@ -192,7 +192,7 @@ namespace CommsLib
             {
                 lock (_PropLock)
                 {
-                    return _isConnected;
+                    return _connectionType;
                 }
             }
             set
@@ -201,7 +201,7 @@ namespace CommsLib
                 {
                     if (_VPNTimer != null && _VPNTimer.IsRunning)
                         _VPNTimer.Stop();
-                    if (value != _isConnected)
+                    if (value != _connectionType)
                     {
                         if (PersistentComms == true)
                             PersistentComms = false;
@@ -209,13 +209,13 @@ namespace CommsLib
                     switch (value)
                     {
                         case ConnectionType.Serial:
-                            _isConnected = ConnectionType.Serial;
+                            _connectionType = ConnectionType.Serial;
                             break;
                         case ConnectionType.TCP:
-                            _isConnected = ConnectionType.TCP;
+                            _connectionType = ConnectionType.TCP;
                             break;
                         default:
-                            _isConnected = ConnectionType.None;
+                            _connectionType = ConnectionType.None;
                             break;
                     }
                 }
@@ -308,7 +308,7 @@ namespace CommsLib
             _commPort = "";
             _baudRate = 19200;
             _parity = Parity.None;
-            _isConnected = ConnectionType.Serial;
+            _connectionType = ConnectionType.Serial;
             _timeOut = SERIAL_TIMEOUT;
             _retries = 4;
             _Persistent = false;
@@ -350,7 +350,7 @@ namespace CommsLib
 
         public void DXMTransmitRecSync(IEnumerable<IMessage> messageList, int delayTime )
         {
-            if (_isConnected == ConnectionType.Serial && SerialPort.GetPortNames().Contains(_commPort))
+            if (_connectionType == ConnectionType.Serial && SerialPort.GetPortNames().Contains(_commPort))
             {
 
                 if (_thePort != null && _thePort.IsOpen)
@@ -375,7 +375,7 @@ namespace CommsLib
                     AddToCommsBuffer("Serial port closed");
             }
             //TCP
-            else if (_isConnected == ConnectionType.TCP)
+            else if (_connectionType == ConnectionType.TCP)
             {
                 if (_tcpClient.Connected)
                 {
@@ -395,7 +395,7 @@ namespace CommsLib
                     }
                 }
             }
-            else if(_isConnected == ConnectionType.None)//Error for None
+            else if(_connectionType == ConnectionType.None)//Error for None
             {
                 AddToCommsBuffer("Not connected to a device yet.");
             }
@@ -414,7 +414,7 @@ namespace CommsLib
         #region Private Methods
         private void SynchronousTXRX(IEnumerable<IMessage> messageList)
         {
-            if (_isConnected == ConnectionType.Serial && SerialPort.GetPortNames().Contains(_commPort))
+            if (_connectionType == ConnectionType.Serial && SerialPort.GetPortNames().Contains(_commPort))
             {
                 _SendData = SerialTX;
                 _ReceiveData = SerialRX;
@@ -447,7 +447,7 @@ namespace CommsLib
                         AddToCommsBuffer("Serial port closed");
                 }
             }
-            else if (_isConnected == ConnectionType.None)//Error for None
+            else if (_connectionType == ConnectionType.None)//Error for None
             {
                 AddToCommsBuffer("Connect to a device first!");
             }
@@ -695,13 +695,13 @@ namespace CommsLib
             if(Connection == ConnectionType.Serial && currentMessage.TXStatus == Errors.Success &&
                 (_RXProcesingTimer.ElapsedMilliseconds < LineSilence))
             {
-                int waitTIme = LineSilence - (int)_RXProcesingTimer.ElapsedMilliseconds;
-                if (waitTIme < 25)
-                    waitTIme = 25;
+                int waitTime = LineSilence - (int)_RXProcesingTimer.ElapsedMilliseconds;
+                if (waitTime < 25)
+                    waitTime = 25;
                 if (!StopTraffic.IsCancellationRequested && !IgnoreCancellation)
-                    StopTraffic.WaitHandle.WaitOne(waitTIme);
+                    StopTraffic.WaitHandle.WaitOne(waitTime);
                 else
-                    Thread.Sleep(waitTIme);
+                    Thread.Sleep(waitTime);
             }
         }
         private void SerialTX(IMessage theMessage)
@@ -863,9 +863,9 @@ namespace CommsLib
             {
                 //Comms are for unknown number of bytes timeout with delay
                 bool gotMsg = false;
-                bool matchingIIA = false;
-                int[] IIA = new int[3] { 0, 0, 0 };
-                int iIndex = 0;
+                bool countsMatch = false;
+                int[] byteCounts = new int[3] { 0, 0, 0 };
+                int countIndex = 0;
                 //Set up timer for receive
 
                 Stopwatch rxTimeoutClock = Stopwatch.StartNew();
@@ -877,28 +877,28 @@ namespace CommsLib
                     try
                     {
                         
-                        IIA[iIndex] = _thePort.BytesToRead;
-                        iIndex = ((++iIndex) % (IIA.Length));
-                        matchingIIA = true;
-                        for (int t = 1; t < IIA.Length; t++)
+                        byteCounts[countIndex] = _thePort.BytesToRead;
+                        countIndex = ((++countIndex) % (byteCounts.Length));
+                        countsMatch = true;
+                        for (int t = 1; t < byteCounts.Length; t++)
                         {
-                            if (IIA[0] != IIA[t])
-                                matchingIIA = false;
+                            if (byteCounts[0] != byteCounts[t])
+                                countsMatch = false;
                         }
-                        if (matchingIIA == true && IIA[0] > 0)
+                        if (countsMatch == true && byteCounts[0] > 0)
                         {
-                            byte[] buf = new byte[IIA[0]];
-                            int bytes = _thePort.Read(buf, 0, IIA[0]);
-                            if (bytes != IIA[0])
+                            byte[] buf = new byte[byteCounts[0]];
+                            int bytes = _thePort.Read(buf, 0, byteCounts[0]);
+                            if (bytes != byteCounts[0])
                             {
                                 theMessage.RXStatus = Errors.BadData;
                                 throw new Exception("Port read failed to read all bytes.");
                             }
                             gotMsg = true;
                             theMessage.RXStatus = Errors.Success;
-                            char[] t1 = { '#', '\n', '\r', ' ' };
+                            char[] trimChars = { '#', '\n', '\r', ' ' };
                             if (theMessage.MessageFormat == PacketFormat.ASCII)
-                                theMessage.RXMessage = Encoding.ASCII.GetString(buf).TrimEnd(t1).TrimStart(t1);
+                                theMessage.RXMessage = Encoding.ASCII.GetString(buf).TrimEnd(trimChars).TrimStart(trimChars);
                             else
                                 theMessage.RXMessageBin = new List<byte>(buf);
                             AddToCommsBuffer("Leaving SerialDXM_RX. Received: " + theMessage.RXMessage);

@@ -17,8 +17,8 @@ namespace CommsLib
                 var txMessage = new StringBuilder();
                 txMessage.AppendFormat("{0}{1}{2}{3}", CommandCode.ToString("D2"), DataCode.ToString("D2"), Data1.ToString("D2"), Data0.ToString("D2"));
                 var bytes = new List<byte>() { CommandCode, DataCode, Data1, Data0 };
-                int CRCVal = GetCRCForString(bytes);
-                txMessage.Append(CRCVal.ToString("D2"));
+                int XORVal = GetXORVal(bytes);
+                txMessage.Append(XORVal.ToString("D2"));
                 return txMessage.ToString();
             }
             set { throw new NotSupportedException(); }
@@ -71,8 +71,8 @@ namespace CommsLib
                 messageList.Add(DataCode);
                 messageList.Add(Data1);
                 messageList.Add(Data0);
-                int CRCVal = GetCRCForString(messageList);
-                messageList.Add((byte)CRCVal);
+                int XORVal = GetXORVal(messageList);
+                messageList.Add((byte)XORVal);
                 return messageList;
             }
             set { throw new NotSupportedException(); }
@@ -131,7 +131,7 @@ namespace CommsLib
 
         }
 
-        private int GetCRCForString(List<Byte> vals)
+        private int GetXORVal(List<Byte> vals)
         {
             List<byte> bytes = new List<byte>();
             if (vals.Count >= 4)
