@@ -846,9 +846,7 @@ namespace CommsLib
                         return;
                     }
                 }
-                {
-                    AddToCommsBuffer("Failed to recieve, port is closed.");
-                }
+                AddToCommsBuffer("Failed to recieve, port is closed.");
                 RXMessageUpdate(theMessage, "PortClosed");
                 // No port is later than no data as message rx'ed
                 theMessage.RXStatus = Errors.FailedToOpenPort;
@@ -931,9 +929,7 @@ namespace CommsLib
                         return;
                     }
                 }
-                {
-                    AddToCommsBuffer("Failed to recieve, port is closed.");
-                }
+                AddToCommsBuffer("Failed to recieve, port is closed.");
                 RXMessageUpdate(theMessage, "PortClosed");
                 // No port is later than no data as message rx'ed
                 theMessage.RXStatus = Errors.FailedToOpenPort;
